@@ -132,8 +132,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                 var somachineOneId = LauncherSingleton.Instance.GetSoMachineOneFromSoMachineBasic(smbId);
                 if (!somachineOneId.Equals(Guid.Empty))
                 {
-                    // A client-closed notice always reports CloseOk to the linked SoMachineOne.
-                    LauncherSingleton.Instance.UpdateClosingStatus(somachineOneId, smbId, ClosingStatus.CloseOk);
+                    // A client-closed notice always reports Closed to the linked SoMachineOne.
+                    LauncherSingleton.Instance.UpdateClosingStatus(somachineOneId, smbId, ClosingStatus.Closed);
                 }
             }
 
