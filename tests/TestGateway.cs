@@ -11,6 +11,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
     using System.IO;
     using System.Linq;
     using System.ServiceModel;
+    using System.Threading.Tasks;
     using SoMachineWcfContracts.Models;
 
     /// <summary>
@@ -37,6 +38,16 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         }
 
         public static LauncherService Service { get; private set; }
+
+        /// <summary>
+        /// Calls the service as WCF does, from a pool thread: an operation queue started from a
+        /// test's thread would register with xunit's synchronization context, which waits for it
+        /// at the end of the test, and a queue never ends.
+        /// </summary>
+        public static OperationResponse Call(Func<LauncherService, OperationResponse> operation)
+        {
+            return Task.Run(() => operation(Service)).Result;
+        }
 
         public static int ProcessId
         {

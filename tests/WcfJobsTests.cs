@@ -12,7 +12,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
     /// The jobs that Mono's WCF carries, through the hosts as the start opens them, with the
     /// stand-in editor.
     /// </summary>
-    public class WcfJobsTests
+    public class WcfJobsTests : IDisposable
     {
         private static readonly NetTcpBinding Binding = new NetTcpBinding(SecurityMode.None);
 
@@ -27,6 +27,18 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             this._duplex = new DuplexChannelFactory<ILauncherServiceDuplex>(new InstanceContext(this._launcher), Binding, "net.tcp://localhost:9102/LauncherServiceDuplex").CreateChannel();
             this._service = new ChannelFactory<ILauncherService>(Binding, "net.tcp://localhost:9101/LauncherService").CreateChannel();
             this._debugger = new DuplexChannelFactory<ILauncherDebuggerDuplex>(new InstanceContext(new FakeDebugger()), Binding, "net.tcp://localhost:9104/LauncherDebuggerDuplex").CreateChannel();
+        }
+
+        /// <summary>
+        /// Mono's listener waits on a connection until its client has spoken: every channel is
+        /// closed, so that the next test's connections are served.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (var channel in new object[] { this._duplex, this._service, this._debugger })
+            {
+                ((ICommunicationObject)channel).Abort();
+            }
         }
 
         [Fact]
