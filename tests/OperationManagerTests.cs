@@ -4,7 +4,6 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
     using System.Collections.Concurrent;
     using System.Linq;
     using System.Threading;
-    using System.Threading.Tasks;
     using Xunit;
 
     public class OperationManagerTests
@@ -24,8 +23,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             var ids = new[] { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
 
             Assert.True(manager.EnqueueItem(operation(ids[0])));
-            // Started from a pool thread, as the gateway does (see TestGateway.Call).
-            Task.Run(() => manager.RunWorkerAsync()).Wait();
+            // Started away from the test's thread (see TestGateway.Call).
+            var starter = new Thread(() => manager.RunWorkerAsync());
+            starter.Start();
+            starter.Join();
             Assert.True(manager.EnqueueItem(operation(ids[1])));
             Assert.False(manager.EnqueueItem(operation(ids[1])));
             Assert.True(manager.EnqueueItem(operation(ids[2])));
