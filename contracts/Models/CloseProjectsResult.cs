@@ -24,6 +24,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
 
         /// <summary>
         /// Gets or sets the closing status of each SoMachineBasic application.
+        /// Editors report from their own sessions, so the methods below lock the dictionary.
         /// </summary>
         [DataMember]
         public Dictionary<Guid, ClosingStatus> SmbClosingStatus { get; set; }
@@ -36,9 +37,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
         /// <param name="closingStatus">The closing status.</param>
         public void UpdateClosingStatus(Guid smbId, ClosingStatus closingStatus)
         {
-            if (this.SmbClosingStatus.ContainsKey(smbId))
+            var statuses = this.SmbClosingStatus;
+            lock (statuses)
             {
-                this.SmbClosingStatus[smbId] = closingStatus;
+                if (statuses.ContainsKey(smbId))
+                {
+                    statuses[smbId] = closingStatus;
+                }
             }
         }
 
@@ -48,7 +53,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
         /// <returns><c>true</c> if no application is still NotClosed.</returns>
         public bool CloseExecutedForAll()
         {
-            return this.SmbClosingStatus.Values.All(status => status != ClosingStatus.NotClosed);
+            var statuses = this.SmbClosingStatus;
+            lock (statuses)
+            {
+                return statuses.Values.All(status => status != ClosingStatus.NotClosed);
+            }
         }
 
         /// <summary>
@@ -57,7 +66,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
         /// <returns><c>true</c> if all applications are Closed.</returns>
         public bool AreAllClosed()
         {
-            return this.SmbClosingStatus.Values.All(status => status == ClosingStatus.Closed);
+            var statuses = this.SmbClosingStatus;
+            lock (statuses)
+            {
+                return statuses.Values.All(status => status == ClosingStatus.Closed);
+            }
         }
     }
 }

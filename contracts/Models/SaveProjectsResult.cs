@@ -24,6 +24,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
 
         /// <summary>
         /// Gets or sets the saving status of each SoMachineBasic application.
+        /// Editors report from their own sessions, so the methods below lock the dictionary.
         /// </summary>
         [DataMember]
         public Dictionary<Guid, SavingStatus> SmbSavingStatus { get; set; }
@@ -36,9 +37,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
         /// <param name="savingStatus">The saving status.</param>
         public void UpdateSavingStatus(Guid smbId, SavingStatus savingStatus)
         {
-            if (this.SmbSavingStatus.ContainsKey(smbId))
+            var statuses = this.SmbSavingStatus;
+            lock (statuses)
             {
-                this.SmbSavingStatus[smbId] = savingStatus;
+                if (statuses.ContainsKey(smbId))
+                {
+                    statuses[smbId] = savingStatus;
+                }
             }
         }
 
@@ -48,7 +53,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
         /// <returns><c>true</c> if no application is still NotSaved.</returns>
         public bool SaveExecutedForAll()
         {
-            return this.SmbSavingStatus.Values.All(status => status != SavingStatus.NotSaved);
+            var statuses = this.SmbSavingStatus;
+            lock (statuses)
+            {
+                return statuses.Values.All(status => status != SavingStatus.NotSaved);
+            }
         }
 
         /// <summary>
@@ -57,7 +66,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineWcfContracts
         /// <returns><c>true</c> if all applications are Saved.</returns>
         public bool AreAllSaved()
         {
-            return this.SmbSavingStatus.Values.All(status => status == SavingStatus.Saved);
+            var statuses = this.SmbSavingStatus;
+            lock (statuses)
+            {
+                return statuses.Values.All(status => status == SavingStatus.Saved);
+            }
         }
     }
 }
