@@ -15,6 +15,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         /// </summary>
         public static void Main()
         {
+            // Mono holds a pool thread for each net.tcp listener and channel and for each editor's operation
+            // queue, and starts with one worker per core: 50 covers 4 listeners, the clients and 10 editors.
+            ThreadPool.SetMinThreads(50, 50);
+
             var stopped = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
             {
