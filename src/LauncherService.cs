@@ -719,6 +719,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                 {
                     _logger.LogWarn("Cannot find SMB callback {0}", smbId);
                     LauncherSingleton.Instance.UpdateSavingStatus(Guid.Empty, smbId, ResponseCode.OperationFailed);
+                    result.ResponseCode = ResponseCode.OperationFailed;
                     LauncherSingleton.Instance.AddOrReplaceResult(correlationId, result);
                     return result;
                 }
@@ -809,6 +810,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                 if (!callbackFound)
                 {
                     LauncherSingleton.Instance.UpdateSavingStatus(Guid.Empty, smbId, ResponseCode.OperationFailed);
+                    result.ResponseCode = ResponseCode.OperationFailed;
                     LauncherSingleton.Instance.AddOrReplaceResult(correlationId, result);
                     return result;
                 }

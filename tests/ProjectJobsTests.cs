@@ -58,6 +58,21 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         }
 
         [Fact]
+        public void SaveWithoutTheEditorsCallbackFails()
+        {
+            // What the sweep leaves of an editor that still runs but stopped its heart beat.
+            LauncherSingleton.Instance.SmbClientsServiceDuplexCallbacks.TryRemove(this._smbId, out _);
+
+            var saveId = Guid.NewGuid();
+            TestGateway.Call(service => service.SaveProject(this._smbId, saveId));
+            Assert.Equal(ResponseCode.OperationFailed, this._launcher.Next<SaveProjectResult>(r => r.CorrelationId == saveId).ResponseCode);
+
+            var saveAsId = Guid.NewGuid();
+            TestGateway.Call(service => service.SaveProjectAs(this._smbId, saveAsId, TestGateway.NewProjectPath()));
+            Assert.Equal(ResponseCode.OperationFailed, this._launcher.Next<SaveProjectAsResult>(r => r.CorrelationId == saveAsId).ResponseCode);
+        }
+
+        [Fact]
         public void SaveProjectsWaitsForEveryEditor()
         {
             var secondEditor = new FakeEditor();
