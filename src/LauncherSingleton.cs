@@ -729,15 +729,18 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                         saveProjectsResult.ResponseCode = ResponseCode.SavingNotExecutedForAll;
                     }
 
-                    // Launch SaveProjects notification
-                    SendNotification(soMachineId, saveProjectsResult);
-
-                    // Removed after sending so that later reports for this launcher cannot send
-                    // the same result again.
-                    if (!_soMachineSaveProjectsResults.TryRemove(soMachineId, out saveProjectsResult))
+                    // Launch SaveProjects notification, once: the result is removed first, so that
+                    // later reports for this launcher, or one that finishes at the same time, cannot
+                    // send the same result again.
+                    SaveProjectsResult removedResult;
+                    if (!_soMachineSaveProjectsResults.TryRemove(soMachineId, out removedResult))
                     {
                         _logger.LogWarn("Cannot remove SaveProjectsResult for SoMachineOne {0}",
                             new Object[] { soMachineId });
+                    }
+                    else
+                    {
+                        SendNotification(soMachineId, saveProjectsResult);
                     }
                 }
             }
@@ -899,12 +902,17 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                     }
 
 
-                    // Launch CloseProjects notification
-                    SendNotification(soMachineId, closeProjectsResult);
-                    if (!_soMachineCloseProjectsResults.TryRemove(soMachineId, out closeProjectsResult))
+                    // Launch CloseProjects notification, once: when two SMBs finish the close-all
+                    // together, only the one that removes the result sends it.
+                    CloseProjectsResult removedResult;
+                    if (!_soMachineCloseProjectsResults.TryRemove(soMachineId, out removedResult))
                     {
                         _logger.LogWarn("Cannot remove CloseProjectsResult for SoMachineOne {0}",
                             new Object[] { soMachineId });
+                    }
+                    else
+                    {
+                        SendNotification(soMachineId, closeProjectsResult);
                     }
 
                     // Update GenericResult
