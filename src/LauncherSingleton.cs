@@ -68,6 +68,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         private static LauncherSingleton _instance;
 
         /// <summary>
+        /// Guards the creation of the singleton instance
+        /// </summary>
+        private static readonly object InstanceLock = new object();
+
+        /// <summary>
         /// The timer actions are executed in a thread pool thread. 
         /// Because of this, the Elapsed event can occur even if the Stop method has 
         /// been called earlier. As a result, when reducing the Interval property, 
@@ -165,8 +170,12 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         {
             get
             {
-                // Created on first access, which also starts the liveness timer.
-                return _instance ?? (_instance = new LauncherSingleton());
+                // Created on first access, which also starts the liveness timer. The lock keeps two
+                // first accesses from creating two instances.
+                lock (InstanceLock)
+                {
+                    return _instance ?? (_instance = new LauncherSingleton());
+                }
             }
         }
 
