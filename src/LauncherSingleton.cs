@@ -209,8 +209,12 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             List<Guid> keys = _launcherInstancesRetry.Keys.ToList();
             foreach (Guid key in keys)
             {
-                // decrement gateway retry counter
-                DecrementLauncherRetryCounter(key);
+                // Skip entries removed since the snapshot, as for SMBs below.
+                if (_launcherInstancesRetry.ContainsKey(key))
+                {
+                    // decrement gateway retry counter
+                    DecrementLauncherRetryCounter(key);
+                }
 
                 // Detect if Launcher is connected
                 if (SoMachineOneExists(key))
@@ -1423,8 +1427,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         /// <param name="soMachineId">The id of SoMachineOne client</param>
         private void DecrementLauncherRetryCounter(Guid soMachineId)
         {
-            // AddOrUpdate re-adds an entry with 5 when the key is absent. So a key removed between
-            // the caller's snapshot and this call comes back with a full counter.
+            // AddOrUpdate re-adds an entry with 5 when the key is absent, so the sweep skips a key
+            // removed since its snapshot.
             int tempInt = _launcherInstancesRetry.AddOrUpdate(soMachineId, 5, (key, oldValue) => oldValue - 1);
             Console.WriteLine("Decrement launcher retry counter: {0}", tempInt);
         }
