@@ -1456,33 +1456,37 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         {
             _logger.LogInfo("Put operation in queue: SMB={0} corId={1}", new Object[] { smbId, correlationId });
 
-            // check if we need to create a new queue
-            if (!_operationManagers.ContainsKey(smbId))
+            // The lock keeps two operations for a new SMB from creating two queues.
+            lock (_operationManagers)
             {
-                // Create and register the operation queue and associated callback
-                OperationManager operationManager = new OperationManager(smbId, soMachineId);
-                operationManager.EnqueueItem(new Operation(correlationId, function));
-                // The handler is attached before RunWorkerAsync so that a queue which finishes at
-                // once still has its completion observed.
-                operationManager.RunWorkerCompleted += SmbQueueRunWorkerCompleted;
-
-                // start to work on the queue
-                if (!operationManager.IsBusy)
+                // check if we need to create a new queue
+                if (!_operationManagers.ContainsKey(smbId))
                 {
-                    operationManager.RunWorkerAsync();
-                }
+                    // Create and register the operation queue and associated callback
+                    OperationManager operationManager = new OperationManager(smbId, soMachineId);
+                    operationManager.EnqueueItem(new Operation(correlationId, function));
+                    // The handler is attached before RunWorkerAsync so that a queue which finishes at
+                    // once still has its completion observed.
+                    operationManager.RunWorkerCompleted += SmbQueueRunWorkerCompleted;
 
-                // Add to operations queue
-                if (!_operationManagers.TryAdd(smbId, operationManager))
-                {
-                    _logger.LogWarn("Cannot add operationManager for SMB {0}",
-                        new Object[] { smbId });
-                    return;
+                    // start to work on the queue
+                    if (!operationManager.IsBusy)
+                    {
+                        operationManager.RunWorkerAsync();
+                    }
+
+                    // Add to operations queue
+                    if (!_operationManagers.TryAdd(smbId, operationManager))
+                    {
+                        _logger.LogWarn("Cannot add operationManager for SMB {0}",
+                            new Object[] { smbId });
+                        return;
+                    }
                 }
-            }
-            else
-            {
-                _operationManagers[smbId].EnqueueItem(new Operation(correlationId, function));
+                else
+                {
+                    _operationManagers[smbId].EnqueueItem(new Operation(correlationId, function));
+                }
             }
         }
 
