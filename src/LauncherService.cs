@@ -1151,7 +1151,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             var processId = LauncherSingleton.Instance.GetSoMachineProcessId(soMachineId);
             if (processId != -1)
             {
-                sessionId = Process.GetProcessById(processId).SessionId;
+                using (var process = Process.GetProcessById(processId))
+                {
+                    sessionId = process.SessionId;
+                }
                 _logger.LogInfo("Launcher process id {0}, session id {1}", processId, sessionId);
             }
 
@@ -1315,10 +1318,12 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         /// <returns>End normally or not</returns>
         private static bool KillProcess(int processId)
         {
-            var process = Process.GetProcessById(processId);
-            process.Kill();
-            var success = process.WaitForExit(10000);
-            return success;
+            using (var process = Process.GetProcessById(processId))
+            {
+                process.Kill();
+                var success = process.WaitForExit(10000);
+                return success;
+            }
         }
 
         /// <summary>
