@@ -305,12 +305,21 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                         var soMachineGuid = GetSoMachineOneFromSoMachineBasic(disconnectedSmbClient.Key);
 
                         // The editor process is gone, so no close result will ever arrive. The
-                        // launcher is told the project closed.
-                        SendNotification(soMachineGuid,
-                            new ProjectClosedNotification(Guid.NewGuid())
-                            {
-                                SoMachineBasicGuid = disconnectedSmbClient.Key
-                            });
+                        // launcher is told the project closed. A faulted launcher channel does not
+                        // stop the SMB's removal nor the rest of the sweep.
+                        try
+                        {
+                            SendNotification(soMachineGuid,
+                                new ProjectClosedNotification(Guid.NewGuid())
+                                {
+                                    SoMachineBasicGuid = disconnectedSmbClient.Key
+                                });
+                        }
+                        catch (CommunicationException ex)
+                        {
+                            _logger.LogWarn("Cannot notify SoMachineOne {0} of closed SMB {1}: {2}",
+                                new Object[] { soMachineGuid, disconnectedSmbClient.Key, ex });
+                        }
                         RemoveSmbClient(disconnectedSmbClient.Key);
                     }
                 }
