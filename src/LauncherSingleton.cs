@@ -356,7 +356,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                     new Object[] { smbId });
             }
             // A new SMB gets 5 sweep ticks before it must reset its counter.
-            if (!_smbClientsInstancesRetry.TryAdd(smbId, 5))
+            if (!_smbClientsInstancesRetry.TryAdd(smbId, SmbClientApplicationRetryCounter))
             {
                 _logger.LogWarn("SMB id {0} is already in retry list",
                     new Object[] { smbId });
@@ -393,7 +393,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                 _logger.LogWarn("application id {0} is already in callbacks list",
                     new Object[] { soMachineId });
             }
-            if (!_launcherInstancesRetry.TryAdd(soMachineId, 5))
+            if (!_launcherInstancesRetry.TryAdd(soMachineId, LauncherApplicationRetryCounter))
             {
                 _logger.LogWarn("application id {0} is already in retry list",
                     new Object[] { soMachineId });
@@ -468,7 +468,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             if (_launcherInstancesRetry.ContainsKey(soMachineId))
             {
                 //update 
-                _launcherInstancesRetry.AddOrUpdate(soMachineId, 5, (key, oldValue) => 5);
+                _launcherInstancesRetry.AddOrUpdate(soMachineId, LauncherApplicationRetryCounter, (key, oldValue) => LauncherApplicationRetryCounter);
                 return true;
             }
 
@@ -499,7 +499,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             if (_smbClientsInstancesRetry.ContainsKey(smbId))
             {
                 //update 
-                _smbClientsInstancesRetry.AddOrUpdate(smbId, 5, (key, oldValue) => 5);
+                _smbClientsInstancesRetry.AddOrUpdate(smbId, SmbClientApplicationRetryCounter, (key, oldValue) => SmbClientApplicationRetryCounter);
 
                 return true;
             }
@@ -1438,7 +1438,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         {
             // AddOrUpdate re-adds an entry with 5 when the key is absent, so the sweep skips a key
             // removed since its snapshot.
-            int tempInt = _launcherInstancesRetry.AddOrUpdate(soMachineId, 5, (key, oldValue) => oldValue - 1);
+            int tempInt = _launcherInstancesRetry.AddOrUpdate(soMachineId, LauncherApplicationRetryCounter, (key, oldValue) => oldValue - 1);
             Console.WriteLine("Decrement launcher retry counter: {0}", tempInt);
         }
 
@@ -1449,7 +1449,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         private void DecrementSmbRetryCounter(Guid smbId)
         {
             // decrement smb retry counter
-            int tempInt = _smbClientsInstancesRetry.AddOrUpdate(smbId, 5, (key, oldValue) => oldValue - 1);
+            int tempInt = _smbClientsInstancesRetry.AddOrUpdate(smbId, SmbClientApplicationRetryCounter, (key, oldValue) => oldValue - 1);
             Console.WriteLine("Decrement SMB retry counter: {0}", tempInt);
         }
         #endregion
