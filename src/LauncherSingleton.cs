@@ -234,7 +234,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             }
 
             List<KeyValuePair<Guid, int>> disconnectedLaunchers =
-                _launcherInstancesRetry.Where(couples => couples.Value < 1).ToList();
+                _launcherInstancesRetry.Where(counter => counter.Value < 1).ToList();
             foreach (var disconnectedLauncher in disconnectedLaunchers)
             {
                 // A launcher with no recorded process id, or id 0, counts as not running and is
@@ -282,7 +282,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             }
 
             List<KeyValuePair<Guid, int>> disconnectedSmbClients =
-                _smbClientsInstancesRetry.Where(couples => couples.Value < 1).ToList();
+                _smbClientsInstancesRetry.Where(counter => counter.Value < 1).ToList();
             foreach (var disconnectedSmbClient in disconnectedSmbClients)
             {
                 // Only SMBs that still have an app record are handled. Entries without one keep
@@ -331,13 +331,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             foreach (var launcherDuplexCallback in _launcherDebugServiceDuplexCallbacks)
             {
                 // decrement debugger retry counter
-                int tempInt = _launcherDebugServiceDuplexCallbacks.AddOrUpdate(launcherDuplexCallback.Key, 5,
+                int retryCounter = _launcherDebugServiceDuplexCallbacks.AddOrUpdate(launcherDuplexCallback.Key, 5,
                     (key, oldValue) => oldValue - 1);
 
                 // check intermediate value because of concurrent thread
-                if (tempInt < 1)
+                if (retryCounter < 1)
                 {
-                    _launcherDebugServiceDuplexCallbacks.TryRemove(launcherDuplexCallback.Key, out tempInt);
+                    _launcherDebugServiceDuplexCallbacks.TryRemove(launcherDuplexCallback.Key, out retryCounter);
                 }
             }
         }
@@ -1142,10 +1142,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         /// <returns>The SoMachineOne process id</returns>
         internal int GetSoMachineProcessId(Guid soMachineId)
         {
-            int smbProcessId;
-            if (_launcherProcessIds.TryGetValue(soMachineId, out smbProcessId))
+            int processId;
+            if (_launcherProcessIds.TryGetValue(soMachineId, out processId))
             {
-                return smbProcessId;
+                return processId;
             }
 
             _logger.LogWarn("Cannot find SoMachine process {0}",
@@ -1290,8 +1290,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         /// <param name="soMachineId">SoMachineOne launcher Id</param>
         private bool IsSoMachineOneProcessRunning(Guid soMachineId)
         {
-            int smbProcessId;
-            bool getResult = _launcherProcessIds.TryGetValue(soMachineId, out smbProcessId);
+            int processId;
+            bool getResult = _launcherProcessIds.TryGetValue(soMachineId, out processId);
             if (!getResult)
             {
                 _logger.LogWarn("Cannot find SoMachine process {0}",
@@ -1299,20 +1299,20 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             }
 
             bool returnValue;
-            if (getResult && smbProcessId != 0)
+            if (getResult && processId != 0)
             {
                 try
                 {
                     // GetProcessById throws ArgumentException when no process with that id is
                     // running. A process that has reused the id still counts as running.
-                    Process.GetProcessById(smbProcessId);
+                    Process.GetProcessById(processId);
                     returnValue = true;
                 }
                 catch (ArgumentException ) // If Process is not running anymore -> OK to return false
                 {
                     _logger.LogInfo("SoMachineOne process {0} is not running anymore: {1}",
-                        new Object[] { smbProcessId, soMachineId });
-                    Console.WriteLine("SoMachineOne process {0} is not running anymore: {1}", smbProcessId, soMachineId);
+                        new Object[] { processId, soMachineId });
+                    Console.WriteLine("SoMachineOne process {0} is not running anymore: {1}", processId, soMachineId);
                     returnValue = false;
                 }
             }
@@ -1438,8 +1438,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         {
             // AddOrUpdate re-adds an entry with 5 when the key is absent, so the sweep skips a key
             // removed since its snapshot.
-            int tempInt = _launcherInstancesRetry.AddOrUpdate(soMachineId, LauncherApplicationRetryCounter, (key, oldValue) => oldValue - 1);
-            Console.WriteLine("Decrement launcher retry counter: {0}", tempInt);
+            int retryCounter = _launcherInstancesRetry.AddOrUpdate(soMachineId, LauncherApplicationRetryCounter, (key, oldValue) => oldValue - 1);
+            Console.WriteLine("Decrement launcher retry counter: {0}", retryCounter);
         }
 
         /// <summary>
@@ -1449,8 +1449,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         private void DecrementSmbRetryCounter(Guid smbId)
         {
             // decrement smb retry counter
-            int tempInt = _smbClientsInstancesRetry.AddOrUpdate(smbId, SmbClientApplicationRetryCounter, (key, oldValue) => oldValue - 1);
-            Console.WriteLine("Decrement SMB retry counter: {0}", tempInt);
+            int retryCounter = _smbClientsInstancesRetry.AddOrUpdate(smbId, SmbClientApplicationRetryCounter, (key, oldValue) => oldValue - 1);
+            Console.WriteLine("Decrement SMB retry counter: {0}", retryCounter);
         }
         #endregion
 
