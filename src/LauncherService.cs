@@ -190,9 +190,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                 var smbApps = LauncherSingleton.Instance.GetSmbAppsIds(soMachineId);
                 foreach (Guid smbApp in smbApps)
                 {
-                    var tempSoMachine = soMachineId;
-                    var tempSmb = smbApp;
-                    LauncherSingleton.Instance.PutOperationInQueue(smbApp, soMachineId, correlationId, () => SaveOneProjectOperation(tempSoMachine, tempSmb));
+                    LauncherSingleton.Instance.PutOperationInQueue(smbApp, soMachineId, correlationId, () => SaveOneProjectOperation(soMachineId, smbApp));
                 }
 
                 LauncherSingleton.Instance.AddOrReplaceResult(correlationId, result);
@@ -343,9 +341,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
                 var smbApps = LauncherSingleton.Instance.GetSmbAppsIds(soMachineId);
                 foreach (Guid smbApp in smbApps)
                 {
-                    var tempSoMachine = soMachineId;
-                    var tempSmb = smbApp;
-                    LauncherSingleton.Instance.PutOperationInQueue(smbApp, soMachineId, correlationId, () => CloseOneProjectOperation(tempSoMachine, tempSmb));
+                    LauncherSingleton.Instance.PutOperationInQueue(smbApp, soMachineId, correlationId, () => CloseOneProjectOperation(soMachineId, smbApp));
                 }
 
                 LauncherSingleton.Instance.AddOrReplaceResult(correlationId, result);
@@ -1098,8 +1094,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             catch (CommunicationException e)
             {
                 _logger.LogWarn("Exception while getting project state for SMB {0}: {1}", smbId, e);
-                var operationResponse = new GetProjectStateResult(correlationId) { SoMachineBasicGuid = smbId, ResponseCode = ResponseCode.OperationFailed };
-                result = operationResponse;
+                result = new GetProjectStateResult(correlationId) { SoMachineBasicGuid = smbId, ResponseCode = ResponseCode.OperationFailed };
                 LauncherSingleton.Instance.AddOrReplaceResult(correlationId, result);
                 return result;
             }
@@ -1259,8 +1254,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
         {
             var versionV1 = new Version(version1);
             var versionV2 = new Version(version2);
-            var resultVersion = versionV1.CompareTo(versionV2);
-            return resultVersion;
+            return versionV1.CompareTo(versionV2);
         }
 
         /// <summary>
@@ -1321,8 +1315,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             using (var process = Process.GetProcessById(processId))
             {
                 process.Kill();
-                var success = process.WaitForExit(10000);
-                return success;
+                return process.WaitForExit(10000);
             }
         }
 
