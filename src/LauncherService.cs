@@ -5,7 +5,6 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
     using System.ComponentModel;
     using System.Configuration;
     using System.Diagnostics;
-    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.ServiceModel;
@@ -1204,11 +1203,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherServ
             if (!string.IsNullOrEmpty(value))
             {
                 bool resultVersion = false;
-                var supportedVersions = value.Split(System.Convert.ToChar(",", CultureInfo.InvariantCulture));
+                var supportedVersions = value.Split(',');
 
                 foreach (var v in supportedVersions)
                 {
-                    var checkVersion = v.Split(System.Convert.ToChar("-", CultureInfo.InvariantCulture));
+                    var checkVersion = v.Split('-');
 
                     if (checkVersion.Count() == 1)
                     {
